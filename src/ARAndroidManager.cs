@@ -374,8 +374,7 @@ public class ARAndroidManager : MonoBehaviour
 
     public void AskForPermission()
     {
-        // The granted callback repeats the setup from Start, but it passes the fixed product ID
-        // "TA9" instead of productID.
+        // The granted callback repeats the setup from Start.
         AndroidPermissionsManager.RequestPermission(new[] { "android.permission.CAMERA" }, new AndroidPermissionCallback(
                     new Action<string>((grantedPermission) =>
                     {
@@ -389,7 +388,7 @@ public class ARAndroidManager : MonoBehaviour
                         {
 
                             assetLoaderManager.loadAssetBundle(
-                                "TA9",
+                                assetLoaderManager.productID,
                                 assetLoaderManager.currentNeededAsset,
                                 string.Empty,
                                 InstantiateModel, LoadingIndicator);

@@ -43,13 +43,13 @@ public class NetworkManager : MonoBehaviour
     void Update()
     {
         // A scene load destroys the model, so it is searched for again every frame until an object
-        // tagged "model" exists.
+        // tagged "Model" exists.
         if(CurrentModel == null)
         {
             try
             {
 
-                CurrentModel = GameObject.FindGameObjectWithTag("model");
+                CurrentModel = GameObject.FindGameObjectWithTag("Model");
             }
             catch
             {

@@ -35,6 +35,7 @@ public class SettingsPanelManager : MonoBehaviour
 
     public void resetModelPosition()
     {
+        currentThreeDModel.transform.position = new Vector3(0, 0, 0);
     }
 
     /// <summary>
