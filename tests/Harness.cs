@@ -54,14 +54,14 @@ public class ScenesCollection : ICollectionFixture<StubServer> { }
 [Collection("scenes")]
 public abstract class SceneTest : IDisposable
 {
-    protected readonly StubServer server;
+    protected string url;
     protected Presenter presenter;
 
     protected SceneTest(StubServer server)
     {
-        this.server = server;
+        url = server.Url;
         Engine.Reset();
-        Scenes.Register(server.Url);
+        Scenes.Register(url);
     }
 
     public void Dispose() => presenter?.Dispose();
@@ -93,7 +93,8 @@ public abstract class SceneTest : IDisposable
     protected NetworkManager Join(string productID = "TA9", string passcode = null)
     {
         passcode ??= productID + Guid.NewGuid().ToString("N");
-        presenter = new Presenter(server.Url, passcode);
+        presenter?.Dispose();
+        presenter = new Presenter(url, passcode);
         SceneManager.LoadScene(0);
         Frames(2);
         NetworkManager nm = Find<NetworkManager>();
