@@ -1,4 +1,3 @@
-using System.Threading;
 using Lean.Touch;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -113,12 +112,7 @@ public class ARSceneTests : SceneTest
         presenter = new Presenter(url, channel);
         m.SwitchChannelInputField.text = channel;
         m.SwitchChannelButton.onClick.Invoke();
-        RunUntil(() =>
-        {
-            nm.RetrieveLatestInfo();
-            Thread.Sleep(20);
-            return presenter.Take("retrieve info") is string json && json.Contains(channel);
-        });
+        Joined(nm, channel);
 
         GameObject model = nm.CurrentModel;
         m.SwitchToVR();

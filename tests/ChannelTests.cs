@@ -13,8 +13,6 @@ public class ChannelTests : SceneTest
     public void ConnectJoinsTheRoomWithThePasscodeAndDisconnectLeavesIt()
     {
         NetworkManager nm = Join("TA9", "TA9room42");
-        nm.RetrieveLatestInfo();
-        RunUntil(() => presenter.Take("retrieve info") is string json && json.Contains("\"TA9room42\""));
 
         nm.Disconnect();
         Thread.Sleep(300);

@@ -100,14 +100,17 @@ public abstract class SceneTest : IDisposable
         NetworkManager nm = Find<NetworkManager>();
         nm.assetLoaderManager.productID = productID;
         nm.Connect(passcode);
-        RunUntil(() =>
-        {
-            nm.RetrieveLatestInfo();
-            Thread.Sleep(20);
-            return presenter.Take("retrieve info") != null;
-        });
+        Joined(nm, passcode);
         return nm;
     }
+
+    /// <summary>Waits until the viewer's "retrieve info" reaches the presenter with this channel.</summary>
+    protected void Joined(NetworkManager nm, string channel) => RunUntil(() =>
+    {
+        if (nm.assetLoaderManager.productID != null) nm.RetrieveLatestInfo();
+        Thread.Sleep(20);
+        return presenter.Take("retrieve info") is string json && json.Contains(channel);
+    });
 
     /// <summary>Joined, and the presenter's "load" has shown the model in "AR Android".</summary>
     protected NetworkManager View(string asset = "ta9_maxillary_molar", string productID = "TA9")

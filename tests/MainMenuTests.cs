@@ -90,12 +90,7 @@ public class MainMenuTests : SceneTest
         menu.ValidateUserVRAR = Answering("1");
         menu.StartButton.onClick.Invoke();
         NetworkManager nm = Find<NetworkManager>();
-        RunUntil(() =>
-        {
-            if (nm.assetLoaderManager.productID == "RPD") nm.RetrieveLatestInfo();
-            System.Threading.Thread.Sleep(20);
-            return presenter.Take("retrieve info") is string json && json.Contains(passcode);
-        });
+        Joined(nm, passcode);
         Assert.Equal("someone@example.com", PlayerPrefs.GetString("email"));
         Assert.Equal("secret", PlayerPrefs.GetString("password"));
         Assert.False(menu.StartButton.interactable);

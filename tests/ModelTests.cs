@@ -192,12 +192,7 @@ public class ARAndroidTests : SceneTest
         presenter = new Presenter(url, channel);
         Manager.SwitchChannelInputField.text = channel;
         Manager.SwitchChannelButton.onClick.Invoke();
-        RunUntil(() =>
-        {
-            nm.RetrieveLatestInfo();
-            Thread.Sleep(20);
-            return presenter.Take("retrieve info") is string json && json.Contains(channel);
-        });
+        Joined(nm, channel);
         presenter.Emit("model rotate", new { rotation = new[] { 0, 45, 0 } });
         RunUntil(() => nm.CurrentModel.transform.rotation == Quaternion.Euler(0, 45, 0));
 
