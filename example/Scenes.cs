@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Lean.Touch;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -110,6 +111,13 @@ public static class Scenes
         return c;
     }
 
+    /// <summary>Sets the manager's Inspector fields of the same names as the controls'.</summary>
+    static void Wire(MonoBehaviour manager, Controls controls)
+    {
+        foreach (FieldInfo field in typeof(Controls).GetFields())
+            manager.GetType().GetField(field.Name).SetValue(manager, field.GetValue(controls));
+    }
+
     static void ARAndroid()
     {
         GameObject camera = Make("Main Camera", null, typeof(Camera));
@@ -120,26 +128,16 @@ public static class Scenes
         background.gameObject.AddComponent<CameraAsBackground>().BackgroundDisplayer = background;
 
         ARAndroidManager manager = new GameObject("ARAndroidManager").AddComponent<ARAndroidManager>();
-        Controls c = ViewerControls(canvas, manager.SwitchChannel);
+        Wire(manager, ViewerControls(canvas, manager.SwitchChannel));
         manager.MainCamera = camera.GetComponent<Camera>();
         manager.BackgroundDisplayer = background;
-        manager.SettingsPanel = c.SettingsPanel;
-        manager.FeaturePanel = c.FeaturePanel;
-        manager.SwitchChannelInputField = c.SwitchChannelInputField;
-        manager.SwitchChannelButton = c.SwitchChannelButton;
-        manager.FeatureListContentPanel = c.FeatureListContentPanel;
-        manager.FeaturePrefab = c.FeaturePrefab;
-        manager.CameraSwitch = c.CameraSwitch;
-        manager.LoadingIndicator = c.LoadingIndicator;
-        manager.XMLFile = c.XMLFile;
-        manager.Current3DModel = c.Current3DModel;
     }
 
     static void AR()
     {
         Transform canvas = Canvas();
         ARManager manager = new GameObject("ARManager").AddComponent<ARManager>();
-        Controls c = ViewerControls(canvas, manager.SwitchChannel);
+        Wire(manager, ViewerControls(canvas, manager.SwitchChannel));
         manager.Player = Make("Player", null);
         manager.UnityARCameraManager = Make("ARCameraManager", null, typeof(UnityARCameraManager)).GetComponent<UnityARCameraManager>();
         manager.ARCamera = Make("ARCamera", null, typeof(Camera)).GetComponent<Camera>();
@@ -148,16 +146,6 @@ public static class Scenes
         manager.ModelDisplayer = UI<RawImage>("Model Displayer", canvas);
         manager.ModelDisplayer.rectTransform.rect = new Rect(0, 0, 960.6f, 540.4f);
         manager.CurrentARModel = Make("CurrentARModel", null, typeof(LeanRotate), typeof(LeanScale), typeof(LeanTranslate));
-        manager.SettingsPanel = c.SettingsPanel;
-        manager.FeaturePanel = c.FeaturePanel;
-        manager.SwitchChannelInputField = c.SwitchChannelInputField;
-        manager.SwitchChannelButton = c.SwitchChannelButton;
-        manager.FeatureListContentPanel = c.FeatureListContentPanel;
-        manager.FeaturePrefab = c.FeaturePrefab;
-        manager.CameraSwitch = c.CameraSwitch;
-        manager.LoadingIndicator = c.LoadingIndicator;
-        manager.XMLFile = c.XMLFile;
-        manager.Current3DModel = c.Current3DModel;
     }
 
     static void Viewer()
