@@ -25,8 +25,6 @@ namespace UnityEngine
         readonly Task<(byte[] bytes, string error)> request;
         AssetBundle bundle;
 
-        public WWW(string url) : this(Networking.UnityWebRequest.Send(url, null)) { }
-
         public WWW(string url, WWWForm form) : this(Networking.UnityWebRequest.Send(url, new FormUrlEncodedContent(form.fields))) { }
 
         WWW(Task<(byte[] bytes, string error)> request) { this.request = request; }
@@ -44,8 +42,7 @@ namespace UnityEngine
 
         public bool isDone => request.IsCompleted;
         public string error => isDone ? request.Result.error : null;
-        public byte[] bytes => isDone ? request.Result.bytes : new byte[0];
-        public string text => Encoding.UTF8.GetString(bytes);
+        public string text => isDone ? Encoding.UTF8.GetString(request.Result.bytes) : "";
         public AssetBundle assetBundle => bundle ??= error == null ? AssetBundle.Read(text) : null;
 
         public void Dispose() { }
