@@ -74,6 +74,22 @@ public class NetworkManager : MonoBehaviour
 
         socket.On("connect", OnConnect);
         socket.On("disconnect", OnDisconnect);
+
+        //Socket Events Below
+        socket.On("load", OnLoad);
+        socket.On("retrieve info", OnRetrieveInfo);
+        socket.On("model rotate", OnRotate);
+        socket.On("model position", OnPosition);
+        socket.On("swipe began", OnInitializeSwipe);
+        socket.On("swipe move", OnAddSwipeCoordinate);
+        socket.On("swipe color", OnColorChange);
+        socket.On("swipe width", OnWidthChange);
+        socket.On("lock controller", OnLockController);
+        socket.On("model opacity", OnModelOpacity);
+        socket.On("swipes destroy", OnClearAnnotation);
+        socket.On("key feature", OnKeyFeatureChange);
+        socket.On("clipping planes", OnClippingPlanes);
+        socket.On("reset model", OnResetModel);
     }
 
     public void Disconnect()
@@ -92,22 +108,6 @@ public class NetworkManager : MonoBehaviour
     {
         //After Connecting - Join Room
         socket.Emit("join", currentChannelCode);
-
-        //Socket Events Below
-        socket.On("load", OnLoad);
-        socket.On("retrieve info", OnRetrieveInfo);
-        socket.On("model rotate", OnRotate);
-        socket.On("model position", OnPosition);
-        socket.On("swipe began", OnInitializeSwipe);
-        socket.On("swipe move", OnAddSwipeCoordinate);
-        socket.On("swipe color", OnColorChange);
-        socket.On("swipe width", OnWidthChange);
-        socket.On("lock controller", OnLockController);
-        socket.On("model opacity", OnModelOpacity);
-        socket.On("swipes destroy", OnClearAnnotation);
-        socket.On("key feature", OnKeyFeatureChange);
-        socket.On("clipping planes", OnClippingPlanes);
-        socket.On("reset model", OnResetModel);
     }
 
     private void OnDisconnect(Socket socket, Packet packet, params object[] args)
@@ -170,10 +170,6 @@ public class NetworkManager : MonoBehaviour
             positionOffset = currentPosition;
         }
 
-        Vector3 newModelPos = new Vector3(CurrentModel.transform.position.x - difference.x, CurrentModel.transform.position.y - difference.y, CurrentModel.transform.position.z - difference.z);
-
-        CurrentModel.GetComponentInParent<Transform>().position = newModelPos;
-
         // Products other than TA9 sit deeper at z = 9 and start with case annotations hidden.
         if (assetLoaderManager.productID == "TA9")
         {
@@ -185,6 +181,10 @@ public class NetworkManager : MonoBehaviour
 
             gameObject.GetComponent<ModelPropertySettings>().HideAllCaseAnnotations();
         }
+
+        Vector3 newModelPos = new Vector3(CurrentModel.transform.position.x - difference.x, CurrentModel.transform.position.y - difference.y, CurrentModel.transform.position.z - difference.z);
+
+        CurrentModel.GetComponentInParent<Transform>().position = newModelPos;
 
         Quaternion newModelRot = Quaternion.Euler(modelJson.rotation[0], modelJson.rotation[1], modelJson.rotation[2]);
 

@@ -30,6 +30,28 @@ public class ChannelTests : SceneTest
         RunUntil(() => SceneManager.GetActiveScene().name == "AR Android");
         Assert.Equal("ta9_maxillary_molar", nm.CurrentNeededAsset);
     }
+
+    [Fact]
+    public void AReconnectJoinsAgainAndHandlesEachEventOnce()
+    {
+        NetworkManager nm;
+        using (var own = new StubServer())
+        {
+            Engine.Reset();
+            Scenes.Register(url = own.Url);
+            nm = Join("TA9", "TA9again");
+        }
+        using (new StubServer(new System.Uri(url).Port))
+        {
+            presenter = new Presenter(url, "TA9again");
+            Joined(nm, "TA9again");
+            presenter.Emit("swipe began", "a");
+            presenter.Emit("swipe move", new { position = new[] { 1, 2, 3 } });
+            presenter.Emit("swipe began", "b");
+            RunUntil(() => GameObject.Find("b") != null);
+            Assert.Equal(1, GameObject.Find("a").GetComponent<LineRenderer>().positionCount);
+        }
+    }
 }
 
 public class ChannelEventTests : SceneTest
@@ -45,7 +67,7 @@ public class ChannelEventTests : SceneTest
         presenter.Emit("retrieve info", new { position = new[] { 1, 2, 3 }, rotation = new[] { 0, 90, 0 }, color = new[] { 1, 0, 0 }, width = 0.5, modelTagOpacity = new[] { "enamel_transparent", "pulp_none" }, isLocked = true });
         RunUntil(() => nm.GetComponent<SwipeTracker>().CurrentSwipeWidth == 0.5f);
 
-        Assert.Equal(new Vector3(0, 0, 1), nm.CurrentModel.transform.localPosition);
+        Assert.Equal(new Vector3(1, 2, 4), nm.CurrentModel.transform.localPosition);
         Assert.Equal(Quaternion.Euler(0, 90, 0), nm.CurrentModel.transform.rotation);
         Assert.Equal(new Color(1, 0, 0, 1), nm.GetComponent<SwipeTracker>().CurrentColor);
         Assert.Equal("enamel_transparent", Part("Enamel").material.name);

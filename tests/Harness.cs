@@ -20,9 +20,10 @@ public sealed class StubServer : IDisposable
     public readonly string Url;
     readonly Process process;
 
-    public StubServer()
+    public StubServer() : this(FreePort()) { }
+
+    internal StubServer(int port)
     {
-        int port = FreePort();
         process = Process.Start(new ProcessStartInfo("node", $"server.js {port}") { WorkingDirectory = Root("stubs/server"), RedirectStandardOutput = true });
         process.StandardOutput.ReadLine();
         Url = $"http://127.0.0.1:{port}";
