@@ -35,7 +35,7 @@ public class ARAndroidManager : MonoBehaviour
     private void Start()
     {
         AskForPermission();
-        // Any exception here is swallowed, so setup can stop partway with no error shown.
+        // Any exception here is logged, and setup stops partway.
         try
         {
             
@@ -63,9 +63,9 @@ public class ARAndroidManager : MonoBehaviour
 
             Screen.orientation = ScreenOrientation.Landscape;
         }
-        catch
+        catch (Exception e)
         {
-
+            Debug.LogException(e);
         }
     }
 
@@ -164,8 +164,8 @@ public class ARAndroidManager : MonoBehaviour
             StartCoroutine(AdjustRenderTexture());
 
             //Switch back the 3d model's position and parent to the Current3DModel which has the ModelTouchController
-            model.transform.localPosition = new Vector3(0, 0, 1);
             model.transform.SetParent(Current3DModel.transform);
+            model.transform.localPosition = new Vector3(0, 0, 1);
 
             //Set alpha = 1
             BackgroundDisplayer.color = new Color(
@@ -186,8 +186,8 @@ public class ARAndroidManager : MonoBehaviour
             s.GetComponent<Image>().color = new Color(0.5f, 0.5f, 0.5f, 1f);
             StartCoroutine(AdjustRenderTexture());
 
-            model.transform.localPosition = new Vector3(0, 0, 1);
             model.transform.SetParent(Current3DModel.transform);
+            model.transform.localPosition = new Vector3(0, 0, 1);
 
             // Set alpha = 0
             BackgroundDisplayer.color = new Color(

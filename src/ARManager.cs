@@ -332,8 +332,8 @@ public class ARManager : MonoBehaviour
            
             CurrentARModel.SetActive(false);
 
-            model.transform.localPosition = new Vector3(0, 0, 1);
             model.transform.SetParent(Current3DModel.transform);
+            model.transform.localPosition = new Vector3(0, 0, 1);
 
           
 
@@ -425,6 +425,9 @@ public class ARManager : MonoBehaviour
 
         // The texture matches the RawImage rect, truncated to whole units, with a 24-bit depth
         // buffer, so the 3D view is not stretched.
+        // The previous texture is destroyed first, so repeated toggles do not pile up textures.
+        if (FakeCamera.targetTexture != null)
+            Destroy(FakeCamera.targetTexture);
         FakeCamera.targetTexture = new RenderTexture((int)ModelDisplayer.GetComponent<RectTransform>().rect.width, (int)ModelDisplayer.GetComponent<RectTransform>().rect.height, 24);
         ModelDisplayer.texture = FakeCamera.targetTexture;
 

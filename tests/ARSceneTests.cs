@@ -55,14 +55,21 @@ public class ARSceneTests : SceneTest
         Assert.Same(m.CurrentARModel.transform, nm.CurrentModel.transform.parent);
         Assert.False(Locked(m));
 
+        m.CurrentARModel.transform.position = new Vector3(2, 0, 0);
         m.CameraSwitch.isOn = false;
         m.SwitchToggled(m.CameraSwitch);
+        Assert.Equal(new Vector3(0, 0, 1), nm.CurrentModel.transform.localPosition);
         Assert.True(m.FakeCamera.gameObject.activeSelf && m.ModelDisplayer.enabled);
         Assert.False(m.ARCamera.gameObject.activeSelf || m.CurrentARModel.activeSelf);
         Assert.Equal(new[] { 960, 540, 24 }, new[] { m.FakeCamera.targetTexture.width, m.FakeCamera.targetTexture.height, m.FakeCamera.targetTexture.depth });
         Assert.Same(m.FakeCamera.targetTexture, m.ModelDisplayer.texture);
         Assert.Same(m.Current3DModel.transform, nm.CurrentModel.transform.parent);
         Assert.False(m.CurrentARModel.GetComponent<LeanRotate>().enabled);
+
+        RenderTexture first = m.FakeCamera.targetTexture;
+        m.SwitchToggled(m.CameraSwitch);
+        Frames();
+        Assert.True(first == null);
     }
 
     [Fact]
