@@ -10,7 +10,7 @@ public class AssetLoaderManager : MonoBehaviour {
     private AssetLoaderManager thisAssetLoaderManager = null;
     public string productID;
     public string mainAssetBundlesFolderDirectory = string.Empty;
-    public string mainWebURLForAssets = "https://assets.example/AssetBundles/VRAR";
+    public string mainWebURLForAssets = "https://assets.example/AssetBundles/VRAR/";
 
     /// <summary>
     /// Up to STACK_SIZE + 1 (11) downloads are tracked. Past that, the oldest one is disposed and
@@ -34,7 +34,7 @@ public class AssetLoaderManager : MonoBehaviour {
 
     public void loadAssetBundle(string folder, string assetName, string assetBundleInstructionXML, System.Action<AssetBundle, string> actionAfterLoading, Image loadingIndicator)
     {
-        if (assetQueue.Contains(assetName))
+        if (assetQueue.Contains(assetName.ToLower()))
         {
             return;
         }

@@ -32,13 +32,13 @@ public class CameraAsBackground : MonoBehaviour {
             float ratio = (float)webcamTexture.width / (float)webcamTexture.height;
             AspectRatioFitter.aspectRatio = ratio;
 
-            // A negative Y scale undoes vertical mirroring. The rotation matches the angle the
-            // device reports.
+            // A negative Y scale undoes vertical mirroring. The rotation undoes the clockwise angle
+            // the device reports.
             float scaleY = webcamTexture.videoVerticallyMirrored ? -1f : 1f;
             BackgroundDisplayer.rectTransform.localScale = new Vector3(1f, scaleY, 1f);
 
             int orient = webcamTexture.videoRotationAngle;
-            BackgroundDisplayer.rectTransform.localEulerAngles = new Vector3(0, 0, orient);
+            BackgroundDisplayer.rectTransform.localEulerAngles = new Vector3(0, 0, -orient);
         }
     }
 

@@ -65,13 +65,13 @@ public class ComponentTests : SceneTest
         Frames();
         Assert.Equal(640f / 480f, background.AspectRatioFitter.aspectRatio);
         Assert.Equal(new Vector3(1, -1, 1), background.BackgroundDisplayer.rectTransform.localScale);
-        Assert.Equal(Quaternion.Euler(0, 0, 90), background.BackgroundDisplayer.rectTransform.localRotation);
+        Assert.Equal(Quaternion.Euler(0, 0, -90), background.BackgroundDisplayer.rectTransform.localRotation);
 
         background.ToggleCamera(false);
         Assert.False(camera.isPlaying);
         camera.videoRotationAngle = 180;
         Frames();
-        Assert.Equal(Quaternion.Euler(0, 0, 90), background.BackgroundDisplayer.rectTransform.localRotation);
+        Assert.Equal(Quaternion.Euler(0, 0, -90), background.BackgroundDisplayer.rectTransform.localRotation);
     }
 
     [Fact]

@@ -38,6 +38,7 @@ public class AssetLoaderTests : SceneTest
         RunUntil(() => loader.getNumberOfLoaderInQueue() == 0);
         Assert.Equal(new[] { "ta9_maxillary_molar", "hn3_skull" }, loaded);
         Assert.False(indicator.enabled);
+        Assert.Equal("https://assets.example/AssetBundles/VRAR/Android/", new GameObject().AddComponent<AssetLoaderManager>().mainWebURLForAssets);
     }
 
     [Fact]
