@@ -423,11 +423,12 @@ public class ARManager : MonoBehaviour
         lastScreenWidth = Screen.width;
         lastScreenHeight = Screen.height;
 
-        // The texture matches the RawImage rect, truncated to whole units, with a 24-bit depth
-        // buffer, so the 3D view is not stretched.
         // The previous texture is destroyed first, so repeated toggles do not pile up textures.
         if (FakeCamera.targetTexture != null)
             Destroy(FakeCamera.targetTexture);
+
+        // The texture matches the RawImage rect, truncated to whole units, with a 24-bit depth
+        // buffer, so the 3D view is not stretched.
         FakeCamera.targetTexture = new RenderTexture((int)ModelDisplayer.GetComponent<RectTransform>().rect.width, (int)ModelDisplayer.GetComponent<RectTransform>().rect.height, 24);
         ModelDisplayer.texture = FakeCamera.targetTexture;
 
